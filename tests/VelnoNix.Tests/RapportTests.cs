@@ -11,7 +11,7 @@ public class RapportTests
     {
         var r = new RapportScan { Jeton = "j-42" };
         r.Modules.Add(new ResultatModule { Code = "M08", Nom = "Périphériques" });
-        r.Modules[0].Constats.Add(Constat.Grave("M08", "M08.X", "<b>balise</b>").Avec("preuve"));
+        r.Modules[0].Constats.Add(Constat.Grave("M08", "M08.X", "<b>balise</b>").Avec("preuve").Avec(""));
         r.Faits.Add(new Fait { Quoi = "un fait a lire", Force = 80 });
         return r;
     }
@@ -40,6 +40,7 @@ public class RapportTests
         Assert.Contains("1 fait(s)", html);
         Assert.Contains("<span class=\"pastille p-grave\">1 grave</span>", html);
         Assert.Contains(r.Empreinte, html);
+        Assert.Contains("1 élément(s) relevé(s)", html);
         Assert.Contains("&lt;b&gt;balise&lt;/b&gt;", html);
         Assert.DoesNotContain("<b>balise</b>", html);
     }
