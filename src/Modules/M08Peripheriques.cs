@@ -283,9 +283,10 @@ namespace VelnoNix.Modules
                 try
                 {
                     // At most 200 .ahk files are taken from each folder, searching subfolders as
-                    // well. If enumeration throws, the rest of that folder is skipped and the
-                    // other folders are still scanned.
-                    foreach (string f in Directory.GetFiles(racine, "*.ahk", SearchOption.AllDirectories).Take(200))
+                    // well. A subfolder that cannot be opened is skipped; if enumeration throws
+                    // otherwise, the rest of that folder is skipped and the other folders are
+                    // still scanned.
+                    foreach (string f in Directory.GetFiles(racine, "*.ahk", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }).Take(200))
                     {
                         string texte;
                         try

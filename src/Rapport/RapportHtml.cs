@@ -282,7 +282,7 @@ public static class RapportHtml
         // A non-admin run is flagged in capitals because fewer sources could be read.
         Ligne(b, "Administrateur", r.Machine.Administrateur ? "oui" : "NON (scan dégradé)");
         Ligne(b, "Outil", r.Outil + " " + r.Version);
-        b.Append("</table></div>");
+        b.Append("</table></div></div>");
 
         b.Append("<p class=\"reserve\">\n<strong>À lire avant de conclure.</strong> VelnoNix cherche des traces\nd'exécution sur CE PC. Il ne voit pas : un cheat sur une deuxième machine\nou un boîtier KVM, une macro enregistrée dans la mémoire d'une souris, un\nPC réinstallé, ni ce qui tourne sur l'hôte quand le scan a lieu dans une\nmachine virtuelle. La signature en bas de page garantit que ce rapport n'a\npas été modifié après coup — pas que la machine examinée disait la vérité.\n</p>");
 

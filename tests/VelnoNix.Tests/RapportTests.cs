@@ -43,5 +43,6 @@ public class RapportTests
         Assert.Contains("1 élément(s) relevé(s)", html);
         Assert.Contains("&lt;b&gt;balise&lt;/b&gt;", html);
         Assert.DoesNotContain("<b>balise</b>", html);
+        Assert.Equal(html.Split("<div").Length, html.Split("</div>").Length);
     }
 }
