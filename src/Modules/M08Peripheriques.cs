@@ -62,8 +62,8 @@ namespace VelnoNix.Modules
                 "Get-PnpDevice -Class Mouse,Keyboard -PresentOnly -ErrorAction SilentlyContinue | " +
                 "Select-Object Class,FriendlyName,Status,InstanceId | ConvertTo-Json -Compress -Depth 2", 30000))
             {
-                // For an element that lacks the field, the Texte helper gives back what it gives
-                // back. Only an exact "Mouse", compared without case, counts as a mouse; every
+                // For an element that lacks the field, the Texte helper gives back an empty
+                // string. Only an exact "Mouse", compared without case, counts as a mouse; every
                 // other class, including an empty one, is counted as a keyboard.
                 string classe = Ps.Texte(peri, "Class");
                 string nom = Ps.Texte(peri, "FriendlyName");
@@ -169,8 +169,8 @@ namespace VelnoNix.Modules
                 {
                     try
                     {
-                        using RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
-                            RegistryView.Registry64).OpenSubKey(chemin + "\\" + cle)!;
+                        using RegistryKey? key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
+                            RegistryView.Registry64).OpenSubKey(chemin + "\\" + cle);
 
                         string nom = key?.GetValue("DisplayName") as string ?? "";
                         // An entry with no DisplayName is skipped before it reaches the catalogue.
@@ -380,7 +380,7 @@ namespace VelnoNix.Modules
         {
             // Only volumes Windows reports as Removable are counted here. USB disks that report
             // themselves as fixed are not counted.
-            var usb = ctx.Volumes.Where(v => v.Type == System.IO.DriveType.Removable).ToList();
+            var usb = ctx.Volumes.Where(v => v.Type == DriveType.Removable).ToList();
             if (usb.Count == 0) return;
 
             ctx.Ajouter(Constat.Attention(Code, "M08.USB_BRANCHEE",
@@ -405,9 +405,9 @@ namespace VelnoNix.Modules
                     // stop the other devices from being listed.
                     try
                     {
-                        using RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
+                        using RegistryKey? key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
                             RegistryView.Registry64).OpenSubKey(
-                            $@"SYSTEM\CurrentControlSet\Enum\USBSTOR\{nom}\{instance}")!;
+                            $@"SYSTEM\CurrentControlSet\Enum\USBSTOR\{nom}\{instance}");
 
                         // When the instance has no FriendlyName, the USBSTOR subkey name is shown
                         // instead, so the entry is never blank.
