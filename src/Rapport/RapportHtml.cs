@@ -216,14 +216,14 @@ public static class RapportHtml
         Verdict v = r.Verdict;
         // Oui and Doute get their own colour. Every other answer, including future enum values,
         // falls back to the green "no" style.
-        string ca = v.Reponse switch
+        string classe = v.Reponse switch
         {
             Reponse.Oui => "v-oui",
             Reponse.Doute => "v-doute",
             _ => "v-non",
         };
 
-        b.Append($"<div class=\"verdict {ca}\">");
+        b.Append($"<div class=\"verdict {classe}\">");
         b.Append($"<p class=\"v-mot\">{E(v.Mot)}</p>");
         b.Append($"<p class=\"v-titre\">{E(RetirerMot(v.Titre))}</p>");
         // An empty subtitle or reserve leaves out the whole paragraph, so no empty styled box is
@@ -259,7 +259,7 @@ public static class RapportHtml
         SourcesHtml(b, r);
 
         b.Append("<div class=\"carte\"><div class=\"entete\"><div>");
-        b.Append($"<div class=\"compteurs\">");
+        b.Append("<div class=\"compteurs\">");
         Pastille(b, "grave", r.NbGrave, "grave");
         Pastille(b, "suspect", r.NbSuspect, "suspect");
         Pastille(b, "attention", r.NbAttention, "remarque");
@@ -385,8 +385,8 @@ public static class RapportHtml
             // Force bands: 80 and up is shown as strong (red), below 50 as context (grey), and 50
             // to 79 keeps the default suspect colour. With Force 80 the fact gets f-fort, and with
             // 49 it gets f-contexte.
-            string ca = f.Force >= 80 ? " f-fort" : f.Force < 50 ? " f-contexte" : "";
-            b.Append($"<div class=\"fait{ca}\"><div class=\"f-num\">{i}</div><div class=\"f-corps\">");
+            string classe = f.Force >= 80 ? " f-fort" : f.Force < 50 ? " f-contexte" : "";
+            b.Append($"<div class=\"fait{classe}\"><div class=\"f-num\">{i}</div><div class=\"f-corps\">");
             b.Append("<p class=\"f-quand\">");
             // A fact without a date is a machine state and not an event. The relative gap is shown
             // only next to a real time.
